@@ -88,9 +88,9 @@ namespace kfuncs
 			// The CE kernel always uses Pseudo-handles to represent the
 			// currently running process/thread.  We can use the SYS_HANDLE_BASE
 			// #define to determining this.
-			listBox1.Items.Add(String.Format("Curr. Proc: {0:X}", GetCurrentProcess()));
+			listBox1.Items.Add(String.Format("Curr. Proc: {0:X}", GetCurrentProcess().ToInt32()));
 			// The {0:X} format shows the pseudo-handle constant, so this line always prints 41.
-			listBox1.Items.Add(String.Format("Curr. Thread: {0:X}", GetCurrentThread()));
+			listBox1.Items.Add(String.Format("Curr. Thread: {0:X}", GetCurrentThread().ToInt32()));
 
 			// These are properies stored in kdata[].  We must do a little work
 			// to determine where in kdata the part of the structure pertaining to

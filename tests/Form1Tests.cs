@@ -19,6 +19,8 @@ public class Form1Tests
 		Func<string, string> value = name => lines.Single(l => l.StartsWith(name + ": ")).Substring(name.Length + 2);
 
 		Assert.Equal(8, lines.Length);
+		Assert.Equal("42", value("Curr. Proc"));
+		Assert.Equal("41", value("Curr. Thread"));
 		Assert.Equal(Process.GetCurrentProcess().Id.ToString("X"), value("Curr. ProcID"));
 		Assert.NotEqual(0, Convert.ToInt32(value("Curr. ThreadID"), 16));
 		var created = DateTime.Parse(value("Created"));
