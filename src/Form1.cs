@@ -158,22 +158,22 @@ namespace kfuncs
 			// devices read from 0x5800 as well.
 			uint PUserKData = GetCPUArchitecture() == PROCESSOR_ARCHITECTURE.PROCESSOR_ARCHITECTURE_ARM ? PUserKDataARM : PUserKDataX86;
 			// The base is widened by SYSHANDLE_OFFSET before the read offset is added, so the
-			// final address is base + 4 + 4. On ARM, 0xFFFFC800 + 4 = 0xFFFFC804, and the read
-			// below lands at 0xFFFFC808. The int cast keeps the bit pattern, so ARM addresses
+			// final address is base + 4 + 8. On ARM, 0xFFFFC800 + 4 = 0xFFFFC804, and the read
+			// below lands at 0xFFFFC80C. The int cast keeps the bit pattern, so ARM addresses
 			// become negative values.
 			IntPtr pRet = new IntPtr((int)(PUserKData + SYSHANDLE_OFFSET));
-			// The process ID is the word 8 bytes past the kdata base. Changing either offset moves
-			// the read to a different kdata field.
-			return Marshal.ReadInt32(pRet, 4);
+			// The process ID is the SH_CURPROC word of the handle table, 12 bytes past the kdata
+			// base. Changing either offset moves the read to a different kdata field.
+			return Marshal.ReadInt32(pRet, 8);
 		}
 
 		private static int GetCurrentThreadID()
 		{
 			uint PUserKData = GetCPUArchitecture() == PROCESSOR_ARCHITECTURE.PROCESSOR_ARCHITECTURE_ARM ? PUserKDataARM : PUserKDataX86;
 			IntPtr pRet = new IntPtr((int)(PUserKData + SYSHANDLE_OFFSET));
-			// The thread ID is the word just after the process ID, 12 bytes past the base
-			// (0xFFFFC80C on ARM, 0x580C on x86).
-			return Marshal.ReadInt32(pRet, 8);
+			// The thread ID is the SH_CURTHREAD word, just before the process ID, 8 bytes past the
+			// base (0xFFFFC808 on ARM, 0x5808 on x86).
+			return Marshal.ReadInt32(pRet, 4);
 		}
 		private static IntPtr GetCurrentProcess() 
 		{

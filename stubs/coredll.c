@@ -35,12 +35,12 @@ __attribute__((constructor)) static void map_kdata(void)
 		kdata = (int32_t *)KDATA;
 }
 
-/* The process and thread IDs sit 8 and 12 bytes past the KData base. */
+/* The thread and process IDs sit 8 and 12 bytes past the KData base. */
 static void set_kdata(void)
 {
 	if (kdata) {
-		kdata[2] = getpid();
-		kdata[3] = syscall(SYS_gettid);
+		kdata[2] = syscall(SYS_gettid);
+		kdata[3] = getpid();
 	}
 }
 
